@@ -5,6 +5,7 @@ using VelleLia.HeartRate.Ant;
 using TMPro;
 using UnityEngine;
 using static VelleLia.HeartRate.Ant.AntHeartRateHistory;
+using HeartRateProviderType = VelleLia.HeartRate.HeartRateSourceManager.Provider;
 
 namespace VelleLia.Anomalies
 {
