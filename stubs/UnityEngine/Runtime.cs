@@ -91,8 +91,14 @@ namespace UnityEngine
         internal static readonly string DefaultPersistentDataPath =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Game");
 
-        /// <summary>EngineHost can point it elsewhere.</summary>
-        public static string persistentDataPath { get; internal set; } = DefaultPersistentDataPath;
+        private static string persistentPath = DefaultPersistentDataPath;
+
+        /// <summary>Made on first use, as the engine does; EngineHost can point it elsewhere.</summary>
+        public static string persistentDataPath
+        {
+            get => Directory.CreateDirectory(persistentPath).FullName;
+            internal set => persistentPath = value;
+        }
 
         public static string dataPath { get; internal set; } = AppContext.BaseDirectory;
     }
