@@ -92,7 +92,7 @@ namespace Game.Tests
             Assert.Equal(80f, pulsoid.currentHeartRate);
         }
 
-        private PulsoidHeartRateCalibrationController CalibrationScene(string url, bool withPulsoid, bool withHistory, out TMP_Text[] texts)
+        private PulsoidHeartRateCalibrationController CalibrationScene(string url, bool withPulsoid, bool withHistory, float seconds, out TMP_Text[] texts)
         {
             TMP_Text[] made = new TMP_Text[7];
             TMP_Text Text(int index) => made[index] = new GameObject("Text" + index).AddComponent<TextMeshProUGUI>();
@@ -102,7 +102,7 @@ namespace Game.Tests
             {
                 HeartRateObject(url, withPulsoid, withHistory);
                 GameObject root = new GameObject("PulsoidCalibration");
-                controller = Add<PulsoidHeartRateCalibrationController>(root, ("calibrationDurationSeconds", 1f));
+                controller = Add<PulsoidHeartRateCalibrationController>(root, ("calibrationDurationSeconds", seconds));
                 Add<HRPulsoidDemoCalibration>(root, ("statusText", Text(0)), ("timerText", Text(1)), ("currentBpmText", Text(2)),
                     ("baselineText", Text(3)), ("loadNextSceneAfterCalibration", true), ("nextSceneName", "Game"));
                 Add<JEPulsoidCalibrationUI>(root, ("heartRateText", Text(4)), ("statusText", Text(5)), ("timerText", Text(6)));
@@ -116,7 +116,7 @@ namespace Game.Tests
         {
             using PulsoidServer server = StartServer();
             server.Bpm = 72;
-            PulsoidHeartRateCalibrationController controller = CalibrationScene(server.LatestHeartRateUrl, true, true, out TMP_Text[] texts);
+            PulsoidHeartRateCalibrationController controller = CalibrationScene(server.LatestHeartRateUrl, true, true, 3f, out TMP_Text[] texts);
             EngineHost.RunFrame(1f / 60f);
             Assert.Equal("Press start to begin heart rate calibration.", texts[0].text);
             manager.UsePulsoid();
@@ -124,12 +124,12 @@ namespace Game.Tests
 
             controller.BeginCalibration();
             Assert.Equal("Sit still and relax. Calibrating baseline heart rate...", texts[0].text);
-            Assert.Equal("Time left: 1s", texts[1].text);
+            Assert.Equal("Time left: 3s", texts[1].text);
             Assert.Equal("Calibrating...", texts[5].text);
             EngineHost.RunFrame(1f / 60f);
             Assert.Equal("Current: 72 bpm", texts[2].text);
             Assert.Equal("72 BPM", texts[4].text);
-            Assert.Equal("1s", texts[6].text);
+            Assert.Equal("3s", texts[6].text);
 
             RunUntil(() => !controller.IsCalibrating);
 
@@ -149,7 +149,7 @@ namespace Game.Tests
             (string demo, string ui) Failure(bool withPulsoid, bool withHistory)
             {
                 EngineHost.Reset();
-                PulsoidHeartRateCalibrationController controller = CalibrationScene("http://127.0.0.1:1/unused", withPulsoid, withHistory, out TMP_Text[] texts);
+                PulsoidHeartRateCalibrationController controller = CalibrationScene("http://127.0.0.1:1/unused", withPulsoid, withHistory, 1f, out TMP_Text[] texts);
                 EngineHost.RunFrame(1f / 60f);
                 controller.BeginCalibration();
                 EngineHost.Run(1.1f);
