@@ -214,13 +214,9 @@ namespace UnityEngine
             }
         }
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value);
-        }
-
         private Transform parentTransform;
+
+        public Transform parent => parentTransform;
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
 
