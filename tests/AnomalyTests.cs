@@ -244,6 +244,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void InvestigatorNeedsNoFinalSequence()
+        {
+            CarouselAnomaly horse = null;
+            Load(() =>
+            {
+                horse = Carousel("Horse", new Vector3(1f, 0f, 0f));
+                Player(Vector3.zero);
+            });
+            horse.TriggerAnomaly();
+            EngineHost.Press(KeyCode.E);
+            EngineHost.RunFrame(0.1f);
+            Assert.False(horse.IsActive);
+        }
+
+        [Fact]
         public void HeartRateStopRuleRefusesUntilEveryConditionHolds()
         {
             HeartRateSourceManager manager = null;
@@ -309,10 +324,10 @@ namespace Game.Tests
                 return !anomaly.IsActive;
             }
 
-            Assert.False(Stops(66f));
-            Assert.True(Stops(70f));
-            Assert.True(Stops(83f));
-            Assert.False(Stops(84f));
+            Assert.False(Stops(73f));
+            Assert.True(Stops(73.5f));
+            Assert.True(Stops(97f));
+            Assert.False(Stops(98f));
         }
 
         [Fact]

@@ -118,17 +118,17 @@ namespace Game.Tests
         public void HistoryFearBandsFollowTheBaselineOrItsFallbacks()
         {
             Load(() => history = Add<AntHeartRateHistory>(new GameObject("History")));
-            Assert.Equal(FearState.Low, history.GetFearStateForBpm(90f));
+            Assert.Equal(FearState.Calm, history.GetFearStateForBpm(90f));
 
             history.AddEntry(60f);
-            Assert.Equal(FearState.High, history.GetFearStateForBpm(72f));
+            Assert.Equal(FearState.Medium, history.GetFearStateForBpm(72f));
 
             history.SetBaseline(70f);
-            Assert.Equal(FearState.Calm, history.GetFearStateForBpm(66f));
-            Assert.Equal(FearState.Low, history.GetFearStateForBpm(70f));
-            Assert.Equal(FearState.Medium, history.GetFearStateForBpm(73.5f));
-            Assert.Equal(FearState.High, history.GetFearStateForBpm(84f));
-            Assert.Equal(FearState.Panic, history.GetFearStateForBpm(98f));
+            Assert.Equal(FearState.Calm, history.GetFearStateForBpm(73f));
+            Assert.Equal(FearState.Low, history.GetFearStateForBpm(73.5f));
+            Assert.Equal(FearState.Medium, history.GetFearStateForBpm(84f));
+            Assert.Equal(FearState.High, history.GetFearStateForBpm(101.5f));
+            Assert.Equal(FearState.Panic, history.GetFearStateForBpm(120f));
             Assert.Equal(FearState.Calm, history.CurrentFearState);
         }
 
@@ -187,8 +187,8 @@ namespace Game.Tests
             RunWithSensor(3f, 72);
 
             Assert.Equal("72 BPM", bpm.text);
-            Assert.Equal("Low", fear.text);
-            Assert.Equal(Color.yellow, fear.color);
+            Assert.Equal("Calm", fear.text);
+            Assert.Equal(Color.green, fear.color);
             Assert.Equal("Tracking", status.text);
 
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -294,6 +294,9 @@ namespace Game.Tests
             Assert.Equal("Calibration complete. Baseline set to 70 BPM.", info.text);
             Assert.Equal(70f, manager.BaselineHeartRate);
             Assert.Equal(70f, history.BaselineHeartRate);
+            Assert.Equal("Done", countdown.text);
+            Assert.Equal("Test", EngineHost.CurrentScene);
+            EngineHost.Run(1.2f, 0.1f);
             Assert.Equal("Game", EngineHost.CurrentScene);
         }
 
@@ -379,18 +382,18 @@ namespace Game.Tests
             Assert.Equal(0f, manager.CurrentBpm);
             manager.ReportHeartRateFromAnt(84f);
             Assert.Equal(84f, manager.CurrentBpm);
-            Assert.Equal(FearState.High, manager.CurrentFearState);
-            Assert.Equal(FearState.High, reported);
+            Assert.Equal(FearState.Medium, manager.CurrentFearState);
+            Assert.Equal(FearState.Medium, reported);
 
-            Assert.Equal(FearState.Calm, manager.GetFearStateForBpm(69f));
-            Assert.Equal(FearState.Low, manager.GetFearStateForBpm(73f));
-            Assert.Equal(FearState.Medium, manager.GetFearStateForBpm(83f));
-            Assert.Equal(FearState.Panic, manager.GetFearStateForBpm(98f));
+            Assert.Equal(FearState.Calm, manager.GetFearStateForBpm(73f));
+            Assert.Equal(FearState.Low, manager.GetFearStateForBpm(74f));
+            Assert.Equal(FearState.High, manager.GetFearStateForBpm(101.5f));
+            Assert.Equal(FearState.Panic, manager.GetFearStateForBpm(120f));
 
             manager.ClearBaseline();
             history.AddEntry(new AntHeartRateSample(60f, 1000));
             Assert.Equal(79.2f, history.RestingHeartRate, 3);
-            Assert.Equal(FearState.Medium, manager.GetFearStateForBpm(84f));
+            Assert.Equal(FearState.Low, manager.GetFearStateForBpm(84f));
         }
 
         [Fact]

@@ -107,6 +107,7 @@ namespace Game.Tests
             EngineHost.Run(2f);
             Assert.True(first.isPlaying && other.isPlaying);
             Assert.InRange(first.time, 1.95f, 2f);
+            Assert.Equal(0.5f, first.volume);
 
             first.Stop();
             other.time += 0.2f;
@@ -120,7 +121,7 @@ namespace Game.Tests
             channel.SetVolume(0.3f);
             channel.SetClip(Clip(5f));
             EngineHost.RunFrame(1f / 60f);
-            Assert.Equal(0.3f, first.volume);
+            Assert.Equal(0.15f, first.volume, 4);
             Assert.Equal(5f, first.clip.length);
             Assert.InRange(first.time, 0f, 0.05f);
 
@@ -128,6 +129,11 @@ namespace Game.Tests
             EngineHost.RunFrame(1f / 60f);
             channel.Stop();
             Assert.True(first.isPlaying);
+            Assert.False(other.isPlaying);
+
+            channel.Play();
+            channel.SetClip(null);
+            EngineHost.RunFrame(1f / 60f);
             Assert.False(other.isPlaying);
         }
 

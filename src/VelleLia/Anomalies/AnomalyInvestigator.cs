@@ -44,9 +44,8 @@ namespace VelleLia.Anomalies
 
         private void TryInvestigate()
         {
-            // Assumes a controller was found in Start; with none in the scene this dereference
-            // throws on every key press.
-            if (!finalSequenceController.CanInvestigate)
+            // Without a controller in the scene, investigating is always allowed.
+            if (finalSequenceController != null && !finalSequenceController.CanInvestigate)
             {
                 return;
             }

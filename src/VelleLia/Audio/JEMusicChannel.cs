@@ -18,6 +18,8 @@ namespace VelleLia.Audio
         private float _playheadTime;
 
         private readonly List<AudioSource> _outputs = new List<AudioSource>(16);
+        // Each source's own volume when it registered; the channel volume scales it.
+        private readonly Dictionary<AudioSource, float> _baseVolumes = new Dictionary<AudioSource, float>(16);
 
         private void Start()
         {
@@ -37,9 +39,6 @@ namespace VelleLia.Audio
             {
                 var src = _outputs[i];
                 if (src == null) continue;
-
-                // Reassigned every frame, which replaces any per-source volume set elsewhere.
-                src.volume = channelVolume;
 
                 // If something stopped, resume at the correct time.
                 if (!src.isPlaying)
@@ -76,12 +75,13 @@ namespace VelleLia.Audio
             speakerOutput.loop = true;
             speakerOutput.spatialBlend = 1f;
             _outputs.Add(speakerOutput);
+            _baseVolumes[speakerOutput] = speakerOutput.volume;
 
             if (_isPlaying && musicClip != null)
             {
                 speakerOutput.clip = musicClip;
                 speakerOutput.time = Mathf.Repeat(_playheadTime, musicClip.length);
-                speakerOutput.volume = channelVolume;
+                speakerOutput.volume = _baseVolumes[speakerOutput] * channelVolume;
                 speakerOutput.Play();
             }
         }
@@ -91,6 +91,7 @@ namespace VelleLia.Audio
             if (speakerOutput == null) return;
             // The source keeps playing but is no longer resynced or volume-set.
             _outputs.Remove(speakerOutput);
+            _baseVolumes.Remove(speakerOutput);
             // We don't forcibly stop it (speaker decides its lifecycle).
         }
 
@@ -99,6 +100,8 @@ namespace VelleLia.Audio
             if (musicClip == null)
             {
                 Debug.LogWarning($"{nameof(JEMusicChannel)} has no music clip assigned.", this);
+                // Without a clip the outputs can't follow the playhead, so the channel stops.
+                Stop();
                 return;
             }
 
@@ -111,7 +114,7 @@ namespace VelleLia.Audio
 
                 src.clip = musicClip;
                 src.time = Mathf.Repeat(_playheadTime, musicClip.length);
-                src.volume = channelVolume;
+                src.volume = _baseVolumes[src] * channelVolume;
                 src.loop = true;
                 src.Play();
             }
@@ -133,6 +136,14 @@ namespace VelleLia.Audio
         public void SetVolume(float volume01)
         {
             channelVolume = Mathf.Clamp01(volume01);
+
+            // Set once here, not every frame, so other volume changes on the outputs stay.
+            for (int i = 0; i < _outputs.Count; i++)
+            {
+                var src = _outputs[i];
+                if (src == null) continue;
+                src.volume = _baseVolumes[src] * channelVolume;
+            }
         }
 
         public void SetClip(AudioClip clip)

@@ -399,7 +399,7 @@ namespace VelleLia.HeartRate
       }
 
       // Multiplier is BPM over baseline, with the divisor at least 1: 84 over 70 gives 1.2, which
-      // is not below the medium mark of 1.20, so it counts as High.
+      // is not below the medium mark of 1.20, so it counts as Medium.
       float multiplier =
         bpm /
         Mathf.Max(
@@ -408,7 +408,7 @@ namespace VelleLia.HeartRate
         );
 
       // Thresholds are checked in ascending order and assume the serialized values stay ascending;
-      // with no baseline the multiplier is 1.0 and falls in Low, not Calm.
+      // with no baseline the multiplier is 1.0 and, below the low mark, stays Calm.
       if (multiplier < calmThreshold)
       {
         return AntHeartRateHistory.
@@ -419,18 +419,25 @@ namespace VelleLia.HeartRate
           lowFearMultiplier)
       {
         return AntHeartRateHistory.
-          FearState.Low;
+          FearState.Calm;
       }
 
       if (multiplier <
           mediumFearMultiplier)
       {
         return AntHeartRateHistory.
-          FearState.Medium;
+          FearState.Low;
       }
 
       if (multiplier <
           highFearMultiplier)
+      {
+        return AntHeartRateHistory.
+          FearState.Medium;
+      }
+
+      if (multiplier <
+          panicFearMultiplier)
       {
         return AntHeartRateHistory.
           FearState.High;

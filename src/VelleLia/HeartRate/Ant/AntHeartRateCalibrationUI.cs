@@ -112,11 +112,7 @@ namespace VelleLia.HeartRate.Ant
                 infoText.text = string.Format(completedMessageTemplate, baselineBpm);
             }
 
-            // Loads the "Game" scene immediately, regardless of the controller's own delayed scene
-            // load and its settings.
-            UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
-
-
+            // The controller loads the next scene after its delay, as its settings say.
             if (countdownText != null)
             {
                 countdownText.text = "Done";

@@ -51,7 +51,7 @@ namespace VelleLia.HeartRate.Ant
         /// EvaluateFearState checks them in order and returns on the first match.
         /// </summary>
         [Header("Fear Thresholds (multipliers of baseline)")]
-        [Tooltip(">= baseline * CalmThreshold → Low or higher fear states start here. Usually 1.0f.")]
+        [Tooltip("< baseline * CalmThreshold → Calm; each fear state starts at its own multiplier. Usually 1.0f.")]
         [SerializeField]
         private float calmThreshold = 1.0f;
 
@@ -382,13 +382,13 @@ namespace VelleLia.HeartRate.Ant
                 else
                 {
                     // With no history, the sample is its own baseline, giving ratio 1, which falls
-                    // in Low under the default thresholds.
+                    // in Calm under the default thresholds.
                     baseline = bpm;
                 }
             }
 
             // The baseline is floored at 1 to avoid division by zero. For example, 84 over a
-            // baseline of 70 gives 1.2, which is High, since each band is exclusive at its top.
+            // baseline of 70 gives 1.2, which is Medium, since each state starts at its multiplier.
             float ratio = bpm / Mathf.Max(baseline, 1f);
 
             if (ratio < calmThreshold)
@@ -398,15 +398,20 @@ namespace VelleLia.HeartRate.Ant
 
             if (ratio < lowFearMultiplier)
             {
-                return FearState.Low;
+                return FearState.Calm;
             }
 
             if (ratio < mediumFearMultiplier)
             {
-                return FearState.Medium;
+                return FearState.Low;
             }
 
             if (ratio < highFearMultiplier)
+            {
+                return FearState.Medium;
+            }
+
+            if (ratio < panicFearMultiplier)
             {
                 return FearState.High;
             }
