@@ -20,7 +20,7 @@ namespace VolumetricLightsDemo {
             float move = Mathf.PingPong(Time.time * speed, 1.0f);
             // Eases both ends so the swing slows before it reverses.
             move = Mathf.SmoothStep(0.0f, 1.0f, move);
-            Vector3 angles = Vector3.Slerp(startAngles, endAngles, move);
+            Vector3 angles = Vector3.Lerp(startAngles, endAngles, move);
             transform.eulerAngles = angles;
         }
 

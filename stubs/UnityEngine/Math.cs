@@ -112,33 +112,7 @@ namespace UnityEngine
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
-        /// <summary>Turns a toward b as directions and blends their lengths.</summary>
-        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float lengthA = a.magnitude;
-            float lengthB = b.magnitude;
-            if (lengthA < 1E-05f || lengthB < 1E-05f)
-            {
-                return a + (b - a) * t;
-            }
-
-            Vector3 from = a / lengthA;
-            Vector3 to = b / lengthB;
-            float dot = Mathf.Clamp(Dot(from, to), -1f, 1f);
-            float angle = MathF.Acos(dot) * t;
-            Vector3 across = (to - from * dot).normalized;
-            if (across.sqrMagnitude < 0.5f)
-            {
-                across = dot > 0f ? zero : new Vector3(-from.y, from.x, 0f).normalized;
-                if (across.sqrMagnitude < 0.5f)
-                {
-                    across = new Vector3(0f, -from.z, from.y).normalized;
-                }
-            }
-
-            return (from * MathF.Cos(angle) + across * MathF.Sin(angle)) * (lengthA + (lengthB - lengthA) * t);
-        }
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 

@@ -65,11 +65,11 @@ namespace Dynastream.Utility
             if (!IsBigEndian)
                 return base.ReadInt16();
 
-            // The bytes are read raw through base.Read, then reversed into the order BitConverter
-            // expects on a little-endian host. For example, big-endian 0x01 0x02 becomes 0x02
-            // 0x01, which decodes as 0x0102 = 258.
+            // The bytes are read raw from the stream, which throws at its end, then reversed into
+            // the order BitConverter expects on a little-endian host. For example, big-endian 0x01
+            // 0x02 becomes 0x02 0x01, which decodes as 0x0102 = 258.
             byte[] bytes = new byte[2];
-            base.Read(bytes, 0, 2);
+            BaseStream.ReadExactly(bytes, 0, 2);
             Array.Reverse(bytes);
             return BitConverter.ToInt16(bytes, 0);
         }
@@ -85,7 +85,7 @@ namespace Dynastream.Utility
                 return base.ReadUInt16();
 
             byte[] bytes = new byte[2];
-            base.Read(bytes, 0, 2);
+            BaseStream.ReadExactly(bytes, 0, 2);
             Array.Reverse(bytes);
             return BitConverter.ToUInt16(bytes, 0);
         }
@@ -101,7 +101,7 @@ namespace Dynastream.Utility
                 return base.ReadInt32();
 
             byte[] bytes = new byte[4];
-            base.Read(bytes, 0, 4);
+            BaseStream.ReadExactly(bytes, 0, 4);
             Array.Reverse(bytes);
             return BitConverter.ToInt32(bytes, 0);
         }
@@ -117,7 +117,7 @@ namespace Dynastream.Utility
                 return base.ReadUInt32();
 
             byte[] bytes = new byte[4];
-            base.Read(bytes, 0, 4);
+            BaseStream.ReadExactly(bytes, 0, 4);
             Array.Reverse(bytes);
             return BitConverter.ToUInt32(bytes, 0);
         }
@@ -133,7 +133,7 @@ namespace Dynastream.Utility
                 return base.ReadInt64();
 
             byte[] bytes = new byte[8];
-            base.Read(bytes, 0, 8);
+            BaseStream.ReadExactly(bytes, 0, 8);
             Array.Reverse(bytes);
             return BitConverter.ToInt64(bytes, 0);
         }
@@ -149,7 +149,7 @@ namespace Dynastream.Utility
                 return base.ReadUInt64();
 
             byte[] bytes = new byte[8];
-            base.Read(bytes, 0, 8);
+            BaseStream.ReadExactly(bytes, 0, 8);
             Array.Reverse(bytes);
             return BitConverter.ToUInt64(bytes, 0);
         }
@@ -166,7 +166,7 @@ namespace Dynastream.Utility
 
             // Floating-point values use the same reversal on their IEEE 754 bytes.
             byte[] bytes = new byte[4];
-            base.Read(bytes, 0, 4);
+            BaseStream.ReadExactly(bytes, 0, 4);
             Array.Reverse(bytes);
             return BitConverter.ToSingle(bytes, 0);
         }
@@ -182,7 +182,7 @@ namespace Dynastream.Utility
                 return base.ReadDouble();
 
             byte[] bytes = new byte[8];
-            base.Read(bytes, 0, 8);
+            BaseStream.ReadExactly(bytes, 0, 8);
             Array.Reverse(bytes);
             return BitConverter.ToDouble(bytes, 0);
         }

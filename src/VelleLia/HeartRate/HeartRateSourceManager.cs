@@ -527,13 +527,15 @@ namespace VelleLia.HeartRate
 
       isConnected = connected;
 
-      // A disconnect also clears BPM and stops tracking silently, without updating the fear state.
+      // A disconnect also clears BPM, which drops the fear state, and stops tracking, telling
+      // listeners when this change does.
       if (!isConnected)
       {
         currentBpm = 0f;
+        UpdateFearState(currentBpm);
         SetTrackingInternal(
           false,
-          notify: false
+          notify
         );
       }
 

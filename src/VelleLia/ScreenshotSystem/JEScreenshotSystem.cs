@@ -118,8 +118,7 @@ namespace VelleLia.ScreenshotSystem
             string directory = GetDirectoryPath();
             EnsureDirectoryExists(directory);
 
-            // Timestamps have one-second resolution, so two default-named captures within a second
-            // share a path.
+            // Timestamps go down to the millisecond, so captures in the same second keep apart.
             string finalName = BuildFileName(filenameWithoutExtension);
             string extension = imageFormat == ImageFormat.PNG ? ".png" : ".jpg";
             string fullPath = Path.Combine(directory, finalName + extension);
@@ -200,9 +199,17 @@ namespace VelleLia.ScreenshotSystem
 
         private void EnsureDirectoryExists(string directoryPath)
         {
-            if (!Directory.Exists(directoryPath))
+            try
             {
-                Directory.CreateDirectory(directoryPath);
+                if (!Directory.Exists(directoryPath))
+                {
+                    Directory.CreateDirectory(directoryPath);
+                }
+            }
+            catch (System.Exception e)
+            {
+                // Logged like a failed write, so the capture still ends and later requests run.
+                Debug.LogError($"[JEScreenshotSystem] Failed to create folder: {e.Message}\nPath: {directoryPath}");
             }
         }
 
@@ -215,7 +222,7 @@ namespace VelleLia.ScreenshotSystem
             }
 
             // Invariant culture keeps the digits and separators the same under any user locale.
-            string timestamp = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture);
+            string timestamp = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff", CultureInfo.InvariantCulture);
             return SanitizeFileName(filePrefix + timestamp);
         }
 

@@ -119,7 +119,8 @@ namespace VelleLia.HeartRate.Ant
 
         private AntHeartRateSample lastSample;
         private float lastSampleUnityTime;
-        private float lastStartleUnityTime;
+        // Starts far in the past, so no startle counts as recent before the first one.
+        private float lastStartleUnityTime = float.NegativeInfinity;
         private bool lastSampleWasStartle;
         #endregion
 
