@@ -59,11 +59,9 @@ namespace VelleLia.Anomalies
 
         void Start()
         {
-            // Casts the provider enum, where 0 is None; with no heart-rate source every listed
-            // anomaly is switched to stop by intensity, and the heart-rate UI is hidden.
-            int tracking = (int)FindAnyObjectByType<HeartRateSourceManager>().ActiveProvider;
-
-            if (tracking == 0)
+            // With no heart-rate source every listed anomaly is switched to stop by intensity, and
+            // the heart-rate UI is hidden.
+            if (FindAnyObjectByType<HeartRateSourceManager>().ActiveProvider == HeartRateSourceManager.Provider.None)
             {
                 heartRateUI.SetActive(false);
 
