@@ -32,13 +32,13 @@ namespace Dynastream.Fit
         /// <param name="value">The value to be set</param>
         public void Set(int mesgNum, int destFieldNum, long value)
         {
-            AccumulatedField accummulatedField = null;
+            AccumulatedField accumulatedField = null;
 
             int i = 0;
             for(; i < accumulatedFields.Count; i++)
             {
-                accummulatedField = accumulatedFields[i];
-                if(accummulatedField.mesgNum == mesgNum && accummulatedField.destFieldNum == destFieldNum)
+                accumulatedField = accumulatedFields[i];
+                if(accumulatedField.mesgNum == mesgNum && accumulatedField.destFieldNum == destFieldNum)
                     break;
             }
 
@@ -46,11 +46,11 @@ namespace Dynastream.Fit
             // it must be replaced.
             if(i == accumulatedFields.Count)
             {
-                accummulatedField = new AccumulatedField(mesgNum, destFieldNum);
-                accumulatedFields.Add(accummulatedField);
+                accumulatedField = new AccumulatedField(mesgNum, destFieldNum);
+                accumulatedFields.Add(accumulatedField);
             }
             
-            accummulatedField.Set(value);
+            accumulatedField.Set(value);
         }
 
         /// <summary>
