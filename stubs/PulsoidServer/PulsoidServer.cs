@@ -72,7 +72,14 @@ namespace PulsoidStandIn
                     return;
                 }
 
-                Answer(context);
+                try
+                {
+                    Answer(context);
+                }
+                catch (Exception)
+                {
+                    // The client went away, or the server was closed, while answering.
+                }
             }
         }
 
